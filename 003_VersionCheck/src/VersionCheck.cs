@@ -17,6 +17,11 @@ namespace VersionCheck
 		private List<string> myFilesAndDirs=new List<string>();
 		private Regex MyRegex = new System.Text.RegularExpressions.Regex("((?<Major>\\d*)\\.(?<Minor>\\d*)(\\.(?<Build>\\d*)(\\.(?<Revision>\\d*))?)?)",RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant );
 		private string latestVersionOnServer=string.Empty;
+		private string RssURL;
+		public VersionCheck(string RssURL)
+		{
+			this.RssURL=RssURL;
+		}
 		[STAThread]
 		static void Main()
 		{
@@ -34,7 +39,6 @@ namespace VersionCheck
 			// delay 2 seconds
 			System.Threading.Thread.Sleep(2000); 
 			// rss URL
-			string RssURL = "http://sourceforge.net/api/file/index/project-id/305287/mtime/desc/rss?path=%2Fversioninfo";
 			// instance the reader
 			rssReader = new XmlTextReader(RssURL);
 			// Stops the reader from fetching external DTDs or entities.

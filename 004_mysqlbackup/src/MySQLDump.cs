@@ -135,14 +135,14 @@ namespace mysql_backup
                         if (CheckIfDBNeedsToBeBackedup(_myDatabase) ==true)
                         {
 
-                            String structPath = LocalPath + "\\" + backupName + "\\" + _myDatabase.Trim();
+                            String structPath = LocalPath + Path.DirectorySeparatorChar + backupName + Path.DirectorySeparatorChar + _myDatabase.Trim();
                             if (!Directory.Exists(structPath))
                             {
                                 Directory.CreateDirectory(structPath);
                             }
 
-                            String filePathForAllDataInOneFile = "\"" + structPath + "\\" + _myDatabase + "_Alldata_" + backupName + ".sql\"";
-                            String filePathForStructure = "\"" + structPath + "\\" + _myDatabase + "_routines_" + backupName + ".sql\"";
+                            String filePathForAllDataInOneFile = "\"" + structPath + Path.DirectorySeparatorChar + _myDatabase + "_Alldata_" + backupName + ".sql\"";
+                            String filePathForStructure = "\"" + structPath + Path.DirectorySeparatorChar + _myDatabase + "_routines_" + backupName + ".sql\"";
 
 
                             if (Properties.Settings.Default.saveInSeparateFiles == true || Properties.Settings.Default.saveBothWays == true)
@@ -158,7 +158,7 @@ namespace mysql_backup
                                     //end NumberOfDumpRequests
 
 
-                                    String filePathForSingleTable = "\"" + structPath + "\\" + _myDatabase + "_Tabledata_" + mytable + "_" + backupName + ".sql\"";
+                                    String filePathForSingleTable = "\"" + structPath + Path.DirectorySeparatorChar + _myDatabase + "_Tabledata_" + mytable + "_" + backupName + ".sql\"";
                                     _cmd = string.Format(" -u{0} -p{1} -h{2} " + insertOrRepl + " --no-create-db --no-create-info --complete-insert --dump-date --lock-all-tables --result-file={3} {4} {5}",
                                                           myMySQLUser, myMySQLPwd, myMySQLHost, filePathForSingleTable, QuoteArg(_myDatabase), QuoteArg(mytable));
 
@@ -332,10 +332,11 @@ namespace mysql_backup
             // through to ZipFiles.
             if (Properties.Settings.Default.compressToZip == true)
             {
-                String dirForzipping = Properties.Settings.Default.baseDirForBackup + "\\" + Properties.Settings.Default.NameForBackup + DateString();
-                String pathToZipfile = Properties.Settings.Default.baseDirForBackup + "\\" + Properties.Settings.Default.NameForBackup + DateString() + ".zip";
+                String dirForzipping = Properties.Settings.Default.baseDirForBackup + Path.DirectorySeparatorChar + Properties.Settings.Default.NameForBackup.Trim() + DateString();
+                String pathToZipfile = Properties.Settings.Default.baseDirForBackup + Path.DirectorySeparatorChar + Properties.Settings.Default.NameForBackup.Trim() + DateString() + ".zip";
 
                 FolderZipper.ZipUtil.ZipFiles(dirForzipping, pathToZipfile, mysql_backup.Properties.Settings.Default.zipPwd1, true);
+                myCustomEvents.ZipCounter += 1;
             }    
         }
 
