@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -68,6 +69,41 @@ namespace Tests
             // The last exit still checks the folder for a second before it looks at compressToZip;
             // let it finish before another test changes the settings.
             Thread.Sleep(3000);
+        }
+
+        [Fact]
+        public void RunGoesOnToTheZipWhenALaterDumpDoesNotStart()
+        {
+            String baseDir = TestSetup.UseTestServer("nostart_");
+            Settings settings = Settings.Default;
+            settings.dblist = "mbtest_a";
+            settings.useBlackList = false;
+            settings.saveInSeparateFiles = false;
+            settings.saveInOneFile = true;
+            settings.saveBothWays = false;
+            settings.saveStructure = true;
+            settings.compressToZip = true;
+            settings.zipPwd1 = "secret";
+            // One dump at a time; the program stops being executable after its first run, so the
+            // second request fails to start when the first one's exit pulls it from the queue.
+            settings.MaxNumberOfThreadsForDumps = 1;
+            settings.mysqldumpProgLocation = Path.Combine(baseDir, "dump_once.sh");
+            File.WriteAllText(settings.mysqldumpProgLocation, "#!/bin/sh\nchmod -x \"$0\"\nexec mysqldump \"$@\"\n");
+            Process.Start("chmod", "+x " + settings.mysqldumpProgLocation).WaitForExit();
+
+            ManualResetEvent zipWritten = new ManualResetEvent(false);
+            CostumEvents.ZipCounterChangedHandler handler = zipCounter => zipWritten.Set();
+            CostumEvents.CostumEventsinstance.ZipCounterChanged += handler;
+            try
+            {
+                new MySQLDump().DoWorkOnDump();
+                Assert.True(zipWritten.WaitOne(60000), "the zip never ran");
+            }
+            finally
+            {
+                CostumEvents.CostumEventsinstance.ZipCounterChanged -= handler;
+            }
+            Assert.True(File.Exists(DayFolder(baseDir, "nostart_") + ".zip"));
         }
 
         [Fact]

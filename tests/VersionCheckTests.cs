@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using MyInterfaces;
 using Xunit;
@@ -13,6 +14,13 @@ namespace Tests
 
             Assert.True(versionCheck.NewVersionAvailable("1.0.0.0"));
             Assert.Equal("1.2.0", versionCheck.GetLatestVersionOnServer());
+
+            // Parts are numbers: 1.10.0 is later than 1.9.0.
+            String feed = Path.Combine(Path.GetTempPath(), "versioninfo_" + Guid.NewGuid().ToString("N") + ".rss");
+            File.WriteAllText(feed, File.ReadAllText(TestSetup.FeedPath).Replace("/1.2.0<", "/1.9.0<").Replace("/1.0.0<", "/1.10.0<"));
+            IVersionCheck twoDigitMinor = new VersionCheck.VersionCheck(feed);
+            Assert.True(twoDigitMinor.NewVersionAvailable("1.9.0"));
+            Assert.Equal("1.10.0", twoDigitMinor.GetLatestVersionOnServer());
         }
 
         [Fact]

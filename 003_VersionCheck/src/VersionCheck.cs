@@ -79,8 +79,8 @@ namespace VersionCheck
 							myFilesAndDirs.Add(Version);
 						}
 					}
-				// Descending string order puts the first entry on top.
-				myFilesAndDirs.Sort( delegate(string x, string y) {  return y.CompareTo(x); } );
+				// Descending version order puts the latest entry on top.
+				myFilesAndDirs.Sort( delegate(string x, string y) {  return CompareVersions(y, x); } );
 				// With no versions found, indexing throws and the catch returns an empty string.
 				latestVersionOnServer=myFilesAndDirs[0];
 				return latestVersionOnServer;
@@ -91,6 +91,29 @@ namespace VersionCheck
 				//return empty string if no connection there
 				return latestVersionOnServer;
 			}
+			finally
+			{
+				rssReader.Close();
+			}
+		}
+		/// <summary>
+		/// Compares the dotted parts as numbers, so 1.10 is above 1.9; with equal leading parts
+		/// the version with more parts is the greater.
+		/// </summary>
+		private static int CompareVersions(string x, string y)
+		{
+			string[] xParts=x.Split(new char[] {'.'});
+			string[] yParts=y.Split(new char[] {'.'});
+			for ( int i=0; i<xParts.Length && i<yParts.Length; i++)
+			{
+				// The parts hold digits only, so zero-padding to the same length orders them as numbers.
+				int result=string.CompareOrdinal(xParts[i].PadLeft(yParts[i].Length,'0'), yParts[i].PadLeft(xParts[i].Length,'0'));
+				if(result!=0)
+				{
+					return result;
+				}
+			}
+			return xParts.Length.CompareTo(yParts.Length);
 		}
 		public bool NewVersionAvailable(string currentVersion)
 		{

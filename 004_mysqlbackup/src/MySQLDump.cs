@@ -266,7 +266,8 @@ namespace mysql_backup
                 try
                 {
                     // Counted before Start so that a process exiting at once cannot drop the count
-                    // to zero while others are still pending; it is undone if Start throws.
+                    // to zero while others are still pending. If Start throws, the request is
+                    // handled as an exited one, so the queue and the zip still go on.
                     myCustomEvents.RunCMDProg = ++myCustomEvents.RunCMDProg;
 
                     Process proc = new Process();
@@ -286,20 +287,23 @@ namespace mysql_backup
                 }
                 catch (Exception)
                 {
-                    myCustomEvents.RunCMDProg = --myCustomEvents.RunCMDProg;
+                    Proc_Exited(null, EventArgs.Empty);
                 }
 
             } 
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread once per finished dump. The last exit, seen as running
-        /// count zero with an empty queue, waits for the folder size to stop changing and then
-        /// zips. Every other exit starts the next queued request.
+        /// Runs on a thread-pool thread once per finished dump, and once per request whose process
+        /// did not start. The last exit, seen as running count zero with an empty queue, waits for
+        /// the folder size to stop changing and then zips. Every other exit starts the next queued
+        /// request. It holds the dequeue lock, under which the running count is also raised.
         /// </summary>
         private void Proc_Exited(object sender, EventArgs e)
         {
-            lock (_procExitLock)
+            (sender as Process)?.Dispose();
+
+            lock (_lockDeQueueMethod)
             {
                 myCustomEvents.RunCMDProg = --myCustomEvents.RunCMDProg;
           
