@@ -23,7 +23,6 @@ namespace mysql_backup
         private CostumEvents myCustomEvents = CostumEvents.CostumEventsinstance;
         private String _cmd;
         private Object _lockObject = new Object();
-        private Object _procExitLock = new Object();
         private Object _lockDeQueueMethod = new Object();
         private Object _RunCmdProgLock = new Object();
         private Object _handleRunCMDProgCounter = new Object();
