@@ -260,7 +260,7 @@ namespace DeleteOldBackups
                 }
 
                 string[] files;
-                files = files = System.IO.Directory.GetFiles(currentDir);
+                files = System.IO.Directory.GetFiles(currentDir);
                 foreach (string file in files)
                 {
                     System.IO.File.SetAttributes(file, FileAttributes.Normal);

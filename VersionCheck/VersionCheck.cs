@@ -38,7 +38,6 @@ namespace VersionCheck
 		{
 			// delay 2 seconds
 			System.Threading.Thread.Sleep(2000); 
-			// rss URL
 			// instance the reader
 			rssReader = new XmlTextReader(RssURL);
 			// Stops the reader from fetching external DTDs or entities.

@@ -30,12 +30,7 @@ namespace mysql_backup
         {
             string[] files = Directory.GetFiles(inputFolderPath,"*.*", SearchOption.AllDirectories);
 
-            IEnumerable<long> filelengthenum = files.Select(file => GetFileLength(file));
-            
-            long[] filelengtharray = filelengthenum.ToArray();
-
-            long size = filelengtharray.Sum();
-            return size;
+            return files.Select(file => GetFileLength(file)).Sum();
         }
 
         /// <summary>

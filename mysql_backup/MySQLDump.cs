@@ -267,7 +267,7 @@ namespace mysql_backup
                     // Counted before Start so that a process exiting at once cannot drop the count
                     // to zero while others are still pending. If Start throws, the request is
                     // handled as an exited one, so the queue and the zip still go on.
-                    myCustomEvents.RunCMDProg = ++myCustomEvents.RunCMDProg;
+                    myCustomEvents.RunCMDProg++;
 
                     Process proc = new Process();
 
@@ -304,7 +304,7 @@ namespace mysql_backup
 
             lock (_lockDeQueueMethod)
             {
-                myCustomEvents.RunCMDProg = --myCustomEvents.RunCMDProg;
+                myCustomEvents.RunCMDProg--;
           
 
                 HandleCounter(counterJob.add, ref _progressNumberOfDBs);
@@ -348,9 +348,7 @@ namespace mysql_backup
         /// </summary>
         private string DateString()
         {
-            DateTime currDate = DateTime.Now;
-
-            return currDate.ToString("yyyyMMdd");
+            return DateTime.Now.ToString("yyyyMMdd");
         }
     }
 }
