@@ -14,7 +14,7 @@ namespace VersionCheck
 		XmlNode nodeRss;
 		XmlNode nodeChannel;
 		XmlNode nodeItem;
-		private List<string> myFilesAndDirs=new List<string>();
+		private List<string> versionsOnServer=new List<string>();
 		private Regex MyRegex = new System.Text.RegularExpressions.Regex("((?<Major>\\d*)\\.(?<Minor>\\d*)(\\.(?<Build>\\d*)(\\.(?<Revision>\\d*))?)?)",RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant );
 		private string latestVersionOnServer=string.Empty;
 		private string RssURL;
@@ -48,7 +48,7 @@ namespace VersionCheck
 			try
 			{
 				rssDoc.Load(rssReader);
-				myFilesAndDirs.Clear();
+				versionsOnServer.Clear();
 
 				// get rss node first
 				for ( int i=0; i<rssDoc.ChildNodes.Count; i++)
@@ -75,13 +75,13 @@ namespace VersionCheck
 						}
 						if(Version!=string.Empty)
 						{
-							myFilesAndDirs.Add(Version);
+							versionsOnServer.Add(Version);
 						}
 					}
 				// Descending version order puts the latest entry on top.
-				myFilesAndDirs.Sort( delegate(string x, string y) {  return CompareVersions(y, x); } );
+				versionsOnServer.Sort( delegate(string x, string y) {  return CompareVersions(y, x); } );
 				// With no versions found, indexing throws and the catch returns an empty string.
-				latestVersionOnServer=myFilesAndDirs[0];
+				latestVersionOnServer=versionsOnServer[0];
 				return latestVersionOnServer;
 			}
 			catch

@@ -13,7 +13,7 @@ namespace mysql_backup
         [STAThread]
         static void Main(String[] args)
         {
-            ArrayList l = new ArrayList();
+            ArrayList arguments = new ArrayList();
 
             bool runatstart = false;
 
@@ -21,10 +21,10 @@ namespace mysql_backup
             {
                 // Lowercasing and trimming makes the flag match case-insensitively, so
                 // "RunAtStart" or " runatstart " both count.
-                l.Add(arg.ToLower().Trim());
+                arguments.Add(arg.ToLower().Trim());
             }
 
-            if (l.Contains("runatstart"))
+            if (arguments.Contains("runatstart"))
             {
                 runatstart = true;
             }
